@@ -1,0 +1,140 @@
+using System;
+using System.IO;
+using System.Text.Json;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Explorer.Remote.Client.Services
+{
+    /// <summary>
+    /// Gerencia a persistência da configuração de Acesso Não Assistido do DeskView (senha armazenada como hash).
+    /// </summary>
+    public static class SecurityManager
+    {
+        private static readonly string PrimaryStorageDir = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            "ExplorerDATA", "DeskView");
+
+        private static readonly string FallbackStorageDir = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            "ExplorerRemote");
+
+        private static readonly string PrimarySecurityFilePath = Path.Combine(PrimaryStorageDir, "security.json");
+        private static readonly string FallbackSecurityFilePath = Path.Combine(FallbackStorageDir, "security.json");
+
+        private class SecurityModel
+        {
+            public bool IsUnattendedAccessEnabled { get; set; } = false;
+            public string PasswordHash { get; set; } = string.Empty;
+            public DateTime LastUpdated { get; set; } = DateTime.UtcNow;
+        }
+
+        private static SecurityModel LoadModel()
+        {
+            try
+            {
+                if (File.Exists(PrimarySecurityFilePath))
+                {
+                    var json = File.ReadAllText(PrimarySecurityFilePath);
+                    var model = JsonSerializer.Deserialize<SecurityModel>(json);
+                    if (model != null) return model;
+                }
+
+                if (File.Exists(FallbackSecurityFilePath))
+                {
+                    var json = File.ReadAllText(FallbackSecurityFilePath);
+                    var model = JsonSerializer.Deserialize<SecurityModel>(json);
+                    if (model != null) return model;
+                }
+            }
+            catch { }
+            return new SecurityModel();
+        }
+
+        private static void SaveModel(SecurityModel model)
+        {
+            model.LastUpdated = DateTime.UtcNow;
+            var json = JsonSerializer.Serialize(model, new JsonSerializerOptions { WriteIndented = true });
+
+            try
+            {
+                Directory.CreateDirectory(PrimaryStorageDir);
+                File.WriteAllText(PrimarySecurityFilePath, json);
+            }
+            catch { }
+
+            try
+            {
+                Directory.CreateDirectory(FallbackStorageDir);
+                File.WriteAllText(FallbackSecurityFilePath, json);
+            }
+            catch { }
+        }
+
+        public static bool IsUnattendedAccessEnabled
+        {
+            get => LoadModel().IsUnattendedAccessEnabled;
+            set
+            {
+                var model = LoadModel();
+                model.IsUnattendedAccessEnabled = value;
+                SaveModel(model);
+            }
+        }
+
+        public static bool HasPassword()
+        {
+            var model = LoadModel();
+            return model.IsUnattendedAccessEnabled && !string.IsNullOrWhiteSpace(model.PasswordHash);
+        }
+
+        public static void SetPassword(string password, bool enableUnattended = true)
+        {
+            var model = LoadModel();
+            model.IsUnattendedAccessEnabled = enableUnattended;
+            model.PasswordHash = ComputeHash(password);
+            SaveModel(model);
+        }
+
+        public static void ClearPassword()
+        {
+            var model = LoadModel();
+            model.IsUnattendedAccessEnabled = false;
+            model.PasswordHash = string.Empty;
+            SaveModel(model);
+        }
+
+        public static bool ValidatePassword(string inputPassword)
+        {
+            // Tolera o hash novo (DeskView) e o antigo (iDesk) do salt anterior
+            return ValidateHash(ComputeHash(inputPassword)) || ValidateHash(ComputeLegacyHash(inputPassword));
+        }
+
+        public static bool ValidateHash(string incomingHash)
+        {
+            var model = LoadModel();
+            if (!model.IsUnattendedAccessEnabled || string.IsNullOrWhiteSpace(model.PasswordHash))
+                return false;
+
+            return string.Equals(model.PasswordHash, incomingHash, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static string ComputeHash(string password)
+        {
+            if (string.IsNullOrEmpty(password)) return string.Empty;
+            var salt = "DeskView_UnattendedSalt_2026_" + password;
+            using var sha = SHA256.Create();
+            var bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(salt));
+            return Convert.ToHexString(bytes);
+        }
+
+        private static string ComputeLegacyHash(string password)
+        {
+            if (string.IsNullOrEmpty(password)) return string.Empty;
+            var salt = "iDesk_Unattended_Salt_" + password;
+            using var sha = SHA256.Create();
+            var bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(salt));
+            return Convert.ToHexString(bytes);
+        }
+    }
+}
