@@ -33,5 +33,10 @@ namespace Explorer.Remote.Shared.Contracts
         /// Raw bytes, left for the file transfer service to parse as a protocol packet.
         /// </summary>
         Task ReceiveFilePacket(byte[] packetData);
+        /// <summary>
+        /// Raw bytes relayed from another device through RelayInput and RelayFileChunk.
+        /// </summary>
+        Task ReceiveRelayedInput(string fromDeviceId, byte[] data);
+        Task ReceiveFileChunk(string fromDeviceId, byte[] data);
     }
 }
