@@ -11,11 +11,11 @@ namespace Explorer.Remote.Client.Services
     /// </summary>
     public static class SecurityManager
     {
-        private static readonly string PrimaryStorageDir = Path.Combine(
+        internal static readonly string PrimaryStorageDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "ExplorerDATA", "DeskView");
 
-        private static readonly string FallbackStorageDir = Path.Combine(
+        internal static readonly string FallbackStorageDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "ExplorerRemote");
 

@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Text.Json.Serialization;
 
 namespace Explorer.Remote.Client.Services
 {
@@ -10,6 +11,10 @@ namespace Explorer.Remote.Client.Services
         public long FileSize { get; set; }
         public bool IsDirectory { get; set; }
         public DateTime LastWriteTimeUtc { get; set; }
+        /// <summary>
+        /// Where the file lies on the side that copied it; never sent.
+        /// </summary>
+        [JsonIgnore]
         public string SourceFullPath { get; set; }
     }
 }
