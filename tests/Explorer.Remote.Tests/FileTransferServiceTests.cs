@@ -91,4 +91,21 @@ public class FileTransferServiceTests
         Assert.Equal("Transferência cancelada pelo remetente.", receiverFailure);
         Assert.False(File.Exists(Path.Combine(FileTransferService.ReceivedFilesFolder, Path.GetFileName(path))));
     }
+
+    [Fact]
+    public async Task ReceiverCancel_IsAcknowledgedAsCancelled_AndStopsTheSender()
+    {
+        var (path, _) = MakeFile(300_000);
+        var sender = new FileTransferService();
+        var receiver = new FileTransferService();
+        string? senderFailure = null;
+        sender.OnTransferFailed += (_, reason) => senderFailure = reason;
+        receiver.OnTransferStarted += header => receiver.CancelTransfer(header.FileId);
+
+        await sender.SendFileAsync(path,
+            data => receiver.HandleIncomingPacketAsync(data, ack => sender.HandleIncomingPacketAsync(ack, _ => Task.CompletedTask)));
+
+        Assert.Contains(nameof(FileAckStatus.Cancelled), senderFailure);
+        Assert.False(File.Exists(Path.Combine(FileTransferService.ReceivedFilesFolder, Path.GetFileName(path))));
+    }
 }
