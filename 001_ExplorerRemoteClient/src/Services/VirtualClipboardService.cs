@@ -23,7 +23,7 @@ namespace Explorer.Remote.Client.Services
 
         public static VirtualClipboardService Instance { get; } = new();
 
-        public static readonly string DownloadFolder = Path.Combine(Path.GetTempPath(), "DeskView", "Clipboard");
+        private static readonly string DownloadFolder = Path.Combine(Path.GetTempPath(), "DeskView", "Clipboard");
 
         /// <summary>
         /// The channel to the remote side, set by the session that is open.
