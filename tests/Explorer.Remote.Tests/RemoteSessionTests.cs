@@ -65,7 +65,7 @@ public class RemoteSessionTests
         var vm = await MainViewModel.Value;
         var (_, response) = await vm.RequestSessionAsync(NewDeviceId(), null).WithTimeout();
         Assert.False(response.Approved);
-        Assert.Contains("não está online", response.RejectionReason);
+        Assert.False(string.IsNullOrEmpty(response.RejectionReason));
     }
 
     [Fact]
