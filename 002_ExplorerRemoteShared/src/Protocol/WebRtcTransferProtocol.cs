@@ -29,6 +29,20 @@ namespace Explorer.Remote.Shared.Protocol
         Cancelled = 4
     }
 
+    internal static class FilePacket
+    {
+        /// <summary>
+        /// Every file-transfer packet starts with its MessageType byte and the 16-byte file id.
+        /// </summary>
+        public static byte[] Start(MessageType type, Guid fileId, int length)
+        {
+            var packet = new byte[length];
+            packet[0] = (byte)type;
+            fileId.TryWriteBytes(packet.AsSpan(1, 16));
+            return packet;
+        }
+    }
+
     /// <summary>
     /// FileHeader packet: type byte, file id (16 bytes), size (int64), chunk size (int32),
     /// SHA-256 (32 bytes), then the UTF-8 file name. All numbers little-endian.
@@ -49,9 +63,7 @@ namespace Explorer.Remote.Shared.Protocol
         public byte[] Serialize()
         {
             var name = Encoding.UTF8.GetBytes(FileName);
-            var packet = new byte[61 + name.Length];
-            packet[0] = (byte)MessageType.FileHeader;
-            FileId.TryWriteBytes(packet.AsSpan(1, 16));
+            var packet = FilePacket.Start(MessageType.FileHeader, FileId, 61 + name.Length);
             BinaryPrimitives.WriteInt64LittleEndian(packet.AsSpan(17), FileSize);
             BinaryPrimitives.WriteInt32LittleEndian(packet.AsSpan(25), ChunkSize);
             Sha256.CopyTo(packet, 29);
@@ -76,9 +88,7 @@ namespace Explorer.Remote.Shared.Protocol
     {
         public byte[] Serialize()
         {
-            var packet = new byte[22];
-            packet[0] = (byte)MessageType.FileAck;
-            FileId.TryWriteBytes(packet.AsSpan(1, 16));
+            var packet = FilePacket.Start(MessageType.FileAck, FileId, 22);
             BinaryPrimitives.WriteInt32LittleEndian(packet.AsSpan(17), ChunkIndex);
             packet[21] = (byte)Status;
             return packet;

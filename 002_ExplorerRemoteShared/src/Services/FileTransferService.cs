@@ -76,7 +76,7 @@ namespace Explorer.Remote.Shared.Services
                 // A refusal from the receiver already set the outcome; only a local cancel tells it.
                 if (transfer.Outcome.TrySetResult("Transferência cancelada."))
                 {
-                    try { await sendDataAsync(PacketStart(MessageType.FileCancel, header.FileId, 17)); } catch { }
+                    try { await sendDataAsync(FilePacket.Start(MessageType.FileCancel, header.FileId, 17)); } catch { }
                 }
                 failure = await transfer.Outcome.Task;
             }
@@ -286,17 +286,9 @@ namespace Explorer.Remote.Shared.Services
         private static FileAckStatus StatusOf(Exception ex) =>
             ex is UnauthorizedAccessException ? FileAckStatus.PermissionDenied : FileAckStatus.DiskFull;
 
-        private static byte[] PacketStart(MessageType type, Guid fileId, int length)
-        {
-            var packet = new byte[length];
-            packet[0] = (byte)type;
-            fileId.TryWriteBytes(packet.AsSpan(1, 16));
-            return packet;
-        }
-
         private static byte[] ChunkPacket(Guid fileId, int index, ReadOnlySpan<byte> data)
         {
-            var packet = PacketStart(MessageType.FileChunk, fileId, 21 + data.Length);
+            var packet = FilePacket.Start(MessageType.FileChunk, fileId, 21 + data.Length);
             BinaryPrimitives.WriteInt32LittleEndian(packet.AsSpan(17), index);
             data.CopyTo(packet.AsSpan(21));
             return packet;
