@@ -24,6 +24,12 @@ public class LocalStateTests
         Assert.True(SecurityManager.ValidatePassword("Senha#1"));
         Assert.False(SecurityManager.ValidatePassword("senha#1"));
 
+        // Each stored hash has its own salt: the same password never gives the same file twice.
+        var firstHash = StoredPasswordHash();
+        SecurityManager.SetPassword("Senha#1", true);
+        Assert.NotEqual(firstHash, StoredPasswordHash());
+        Assert.True(SecurityManager.ValidatePassword("Senha#1"));
+
         SecurityManager.IsUnattendedAccessEnabled = false;
         Assert.False(SecurityManager.ValidatePassword("Senha#1"));
 
@@ -33,10 +39,15 @@ public class LocalStateTests
         Assert.False(SecurityManager.ValidatePassword("Senha#1"));
     }
 
-    [Fact]
-    public void SecurityManager_ReadsFallbackFile_AndAcceptsLegacyHash()
+    private static string StoredPasswordHash() =>
+        JsonDocument.Parse(File.ReadAllText(Path.Combine(PrimaryDir, "security.json"))).RootElement.GetProperty("PasswordHash").GetString()!;
+
+    [Theory]
+    [InlineData("iDesk_Unattended_Salt_")]
+    [InlineData("DeskView_UnattendedSalt_2026_")]
+    public void SecurityManager_ReadsFallbackFile_AndAcceptsLegacyHash(string legacySalt)
     {
-        var legacyHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("iDesk_Unattended_Salt_antiga")));
+        var legacyHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(legacySalt + "antiga")));
         Directory.CreateDirectory(FallbackDir);
         File.Delete(Path.Combine(PrimaryDir, "security.json"));
         File.WriteAllText(Path.Combine(FallbackDir, "security.json"),

@@ -39,7 +39,11 @@ namespace Explorer.Remote.Client.Services
                     var model = JsonSerializer.Deserialize<SecurityModel>(json);
                     if (model != null) return model;
                 }
+            }
+            catch { /* Arquivo principal ilegível: tenta a cópia de backup abaixo */ }
 
+            try
+            {
                 if (File.Exists(FallbackSecurityFilePath))
                 {
                     var json = File.ReadAllText(FallbackSecurityFilePath);
@@ -106,8 +110,11 @@ namespace Explorer.Remote.Client.Services
 
         public static bool ValidatePassword(string inputPassword)
         {
-            // Tolera o hash novo (DeskView) e o antigo (iDesk) do salt anterior
-            return ValidateHash(ComputeHash(inputPassword)) || ValidateHash(ComputeLegacyHash(inputPassword));
+            // Tolera o hash PBKDF2 ("salt:hash") e os SHA-256 de salt fixo gravados antes: DeskView e o antigo iDesk
+            var storedSalt = LoadModel().PasswordHash.Split(':')[0];
+            return ValidateHash(ComputeHash(inputPassword, storedSalt))
+                || ValidateHash(ComputeLegacyHash(inputPassword, "DeskView_UnattendedSalt_2026_"))
+                || ValidateHash(ComputeLegacyHash(inputPassword, "iDesk_Unattended_Salt_"));
         }
 
         public static bool ValidateHash(string incomingHash)
@@ -119,19 +126,21 @@ namespace Explorer.Remote.Client.Services
             return string.Equals(model.PasswordHash, incomingHash, StringComparison.OrdinalIgnoreCase);
         }
 
-        public static string ComputeHash(string password)
+        /// <summary>
+        /// PBKDF2-SHA256 com salt aleatório por senha (ou o salt já gravado, em hexadecimal), no formato "salt:hash".
+        /// </summary>
+        public static string ComputeHash(string password, string? saltHex = null)
         {
             if (string.IsNullOrEmpty(password)) return string.Empty;
-            var salt = "DeskView_UnattendedSalt_2026_" + password;
-            using var sha = SHA256.Create();
-            var bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(salt));
-            return Convert.ToHexString(bytes);
+            var salt = saltHex?.Length == 32 ? Convert.FromHexString(saltHex) : RandomNumberGenerator.GetBytes(16);
+            var bytes = Rfc2898DeriveBytes.Pbkdf2(password, salt, 600_000, HashAlgorithmName.SHA256, 32);
+            return Convert.ToHexString(salt) + ":" + Convert.ToHexString(bytes);
         }
 
-        private static string ComputeLegacyHash(string password)
+        private static string ComputeLegacyHash(string password, string saltPrefix)
         {
             if (string.IsNullOrEmpty(password)) return string.Empty;
-            var salt = "iDesk_Unattended_Salt_" + password;
+            var salt = saltPrefix + password;
             using var sha = SHA256.Create();
             var bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(salt));
             return Convert.ToHexString(bytes);
