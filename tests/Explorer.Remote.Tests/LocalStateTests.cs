@@ -76,6 +76,11 @@ public class LocalStateTests
 
         SessionHistoryManager.DeleteSession("111 222 333");
         Assert.DoesNotContain(SessionHistoryManager.LoadSessions(), s => s.PeerId == "111222333");
+
+        // An unreadable main file leaves the backup copy to be read, not an empty list.
+        SessionHistoryManager.RecordSession("444555666", "Backup");
+        File.WriteAllText(Path.Combine(PrimaryDir, "sessions.json"), "{ corrompido");
+        Assert.Contains(SessionHistoryManager.LoadSessions(), s => s.PeerId == "444555666");
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.Text.Json.Serialization;
+using Explorer.Remote.Client.Services;
 
 namespace Explorer.Remote.Client.Models
 {
@@ -11,6 +13,7 @@ namespace Explorer.Remote.Client.Models
         public string Alias { get; set; } = string.Empty;
         public bool IsFavorite { get; set; }
         public DateTime LastConnected { get; set; }
+        [JsonConverter(typeof(ProtectedPasswordConverter))]
         public string? SavedPassword { get; set; }
     }
 }

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Explorer.Remote.Client.Models;
 
 namespace Explorer.Remote.Client.Services
@@ -35,7 +38,11 @@ namespace Explorer.Remote.Client.Services
                     var list = JsonSerializer.Deserialize<List<SavedSessionItem>>(json);
                     if (list != null) return list;
                 }
+            }
+            catch { /* Arquivo principal ilegível: tenta o backup abaixo */ }
 
+            try
+            {
                 if (File.Exists(FallbackSessionsFile))
                 {
                     var json = File.ReadAllText(FallbackSessionsFile);
@@ -146,6 +153,41 @@ namespace Explorer.Remote.Client.Services
             {
                 target.SavedPassword = password;
                 SaveSessions(sessions);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Grava a senha salva cifrada com o DPAPI do usuário atual ("dpapi:" + Base64) nos dois sessions.json.
+    /// Um valor sem o prefixo (arquivos anteriores) é lido como está e sai cifrado na próxima gravação.
+    /// </summary>
+    internal sealed class ProtectedPasswordConverter : JsonConverter<string>
+    {
+        private const string Prefix = "dpapi:";
+
+        public override string? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        {
+            var stored = reader.GetString();
+            return stored != null && stored.StartsWith(Prefix, StringComparison.Ordinal) ? Unprotect(stored[Prefix.Length..]) : stored;
+        }
+
+        // O DPAPI só existe no Windows, onde o cliente roda.
+        public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions options)
+            => writer.WriteStringValue(OperatingSystem.IsWindows() ? Prefix + Protect(value) : value);
+
+        private static string Protect(string value)
+            => Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser));
+
+        private static string? Unprotect(string base64)
+        {
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(base64), null, DataProtectionScope.CurrentUser));
+            }
+            catch (CryptographicException)
+            {
+                // Cifrada por outro usuário ou máquina: a sessão fica, a senha é pedida de novo
+                return null;
             }
         }
     }
