@@ -152,5 +152,10 @@ public class RemoteSessionTests
         var buffer = new byte[3];
         Assert.Equal(3, tunnel.ReadAtLeast(buffer, 3));
         Assert.Equal(new byte[] { 1, 2, 3 }, buffer);
+
+        // A failed send reaches the writer and is not counted as sent.
+        var broken = new TunnelStream(_ => Task.FromException(new InvalidOperationException("conexão perdida")));
+        Assert.Throws<IOException>(() => broken.Write(new byte[] { 5 }, 0, 1));
+        Assert.Equal(0, broken.BytesOut);
     }
 }

@@ -84,16 +84,17 @@ namespace Explorer.Remote.Client.Services
 
             var payload = new byte[count];
             System.Buffer.BlockCopy(buffer, offset, payload, 0, count);
-            BytesOut += count;
 
             try
             {
                 _sender(payload).GetAwaiter().GetResult();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Ignorar falha temporária de envio
+                // A falha de envio chega a quem escreve: os bytes não saíram
+                throw new System.IO.IOException("Falha ao enviar dados pelo túnel.", ex);
             }
+            BytesOut += count;
         }
 
         public override void Flush() { }
