@@ -65,8 +65,10 @@ public partial class App : Application
         // Garante compatibilidade administrativa silenciosa para teleassistência remota
         WindowsSecurityActionService.EnsureRemoteUacCompatibility();
 
-        // Rastreador de log de inicialização e diagnóstico
-        string logPath = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "client_startup.log");
+        // Rastreador de log de inicialização e diagnóstico, na pasta de dados do usuário (a pasta do
+        // programa pode ser somente leitura para um usuário comum)
+        System.IO.Directory.CreateDirectory(SecurityManager.PrimaryStorageDir);
+        string logPath = System.IO.Path.Combine(SecurityManager.PrimaryStorageDir, "client_startup.log");
         // WriteAllText overwrites, so the log only ever holds the current run's startup and later
         // errors.
         System.IO.File.WriteAllText(logPath, $"[STARTUP] Client started at {DateTime.Now}\n");
