@@ -178,7 +178,12 @@ namespace Explorer.Remote.Client.ViewModels
                 {
                     ClipboardService?.SetRemoteFiles(new[] { path });
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    // Sem o arquivo na área de transferência, não há o que colar no remoto
+                    FileTransferStatusText = $"Erro ao copiar '{Path.GetFileName(path)}' para a área de transferência: {ex.Message}";
+                    return;
+                }
 
                 // Visual e Funcional: Executa um Ctrl+V virtual automático no servidor remoto após 400ms.
                 _ = Task.Run(async () =>
