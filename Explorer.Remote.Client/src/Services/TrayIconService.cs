@@ -205,8 +205,7 @@ namespace Explorer.Remote.Client.Services
                             Header = $"🖥\uFE0F Sessão com [{devId}] (Restaurar Janela)",
                             FontWeight = System.Windows.FontWeights.SemiBold
                         };
-                        var targetId = devId;
-                        sessItem.Click += (s, e) => vm.RestoreSessionWindow(targetId);
+                        sessItem.Click += (s, e) => vm.RestoreSessionWindow(devId);
                         _trayContextMenu.Items.Add(sessItem);
                     }
                 }

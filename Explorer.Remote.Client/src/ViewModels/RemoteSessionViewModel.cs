@@ -546,7 +546,7 @@ namespace Explorer.Remote.Client.ViewModels
                 // Melhor Caminho (WebSocket RelayInput)
                 await _hubConnection.SendAsync("RelayInput", _targetDeviceId, payload);
             }
-            catch (Exception ex)
+            catch
             {
                 // Fallback primário: envia o mesmo evento com codificação nativa do SignalR JSON.
                 try
@@ -564,7 +564,7 @@ namespace Explorer.Remote.Client.ViewModels
                     };
                     await _hubConnection.InvokeAsync("SendRemoteInput", _targetDeviceId, remoteInputMsg);
                 }
-                catch (Exception ex2)
+                catch
                 {
                 }
             }
