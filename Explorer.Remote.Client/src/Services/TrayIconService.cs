@@ -261,7 +261,7 @@ namespace Explorer.Remote.Client.Services
                 _window.Activate();
                 _window.Focus();
 
-                // Multi-Session: resincroniza as janelas de sessão ativas após restaurar a janela pai
+                // Resincroniza as janelas de sessão ativas após restaurar a janela pai
                 if (_window is MainWindow mainWin && 
                     mainWin.DataContext is Explorer.Remote.Client.ViewModels.MainViewModel vm)
                 {

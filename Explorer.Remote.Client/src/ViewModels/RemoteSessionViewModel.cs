@@ -185,7 +185,7 @@ namespace Explorer.Remote.Client.ViewModels
                     return;
                 }
 
-                // Visual e Funcional: Executa um Ctrl+V virtual automático no servidor remoto após 400ms.
+                // Executa um Ctrl+V virtual automático no servidor remoto após 400ms.
                 _ = Task.Run(async () =>
                 {
                     try
