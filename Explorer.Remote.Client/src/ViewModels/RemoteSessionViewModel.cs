@@ -524,9 +524,9 @@ namespace Explorer.Remote.Client.ViewModels
             SessionStatus = reason;
         }
 
-        public void HandleSessionTerminated(SessionTerminationDto t)
+        public void HandleSessionTerminated(SessionTerminationDto termination)
         {
-            SessionStatus = $"Sessão encerrada pelo agente remoto. ({t.Reason})";
+            SessionStatus = $"Sessão encerrada pelo agente remoto. ({termination.Reason})";
         }
 
         // Async injection of mouse and keyboard to the remote agent
