@@ -75,7 +75,7 @@ namespace Explorer.Remote.Client.Services
             catch { }
         }
 
-        public static SavedSessionItem RecordSession(string rawPeerId, string alias = null, string password = null)
+        public static SavedSessionItem RecordSession(string rawPeerId, string? alias = null, string? password = null)
         {
             var peerId = rawPeerId.Replace(" ", "").Trim();
             var sessions = LoadSessions();
